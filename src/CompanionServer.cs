@@ -59,9 +59,10 @@ public sealed class CompanionServer : IDisposable {
   }
   public void Disconnect() {
     TcpClient session; lock (this) session = current;
-    // Shutdown wakes the session thread's blocked read before the socket is closed.
-    if (session != null) try { session.Client.Shutdown(SocketShutdown.Both); session.Close(); } catch (Exception) { }
+    Close(session);
   }
+  // Shutdown wakes the session thread's blocked read before the socket is closed.
+  private static void Close(TcpClient session) { if (session != null) try { session.Client.Shutdown(SocketShutdown.Both); session.Close(); } catch (Exception) { } }
   public void Dispose() {
     disposed = true;
     if (listener != null) listener.Stop();
@@ -94,7 +95,7 @@ public sealed class CompanionServer : IDisposable {
         store.Trust(hello[1]);
         // A newly admitted phone replaces the one before it.
         TcpClient before; lock (this) { before = current; current = client; admitted = true; }
-        if (before != null) try { before.Client.Shutdown(SocketShutdown.Both); before.Close(); } catch (Exception) { }
+        Close(before);
         Write(tls, "OK"); StatusChanged?.Invoke("Connected: " + hello[1]);
         for (string line; (line = reader.ReadLine()) != null; ) {
           // The chooser answers later on the UI thread; the reply is written from there.

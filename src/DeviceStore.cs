@@ -10,7 +10,7 @@ namespace RemotePcCompanion {
 /// every change. Server threads and the UI thread both call it, so every member takes the lock.
 /// </summary>
 public sealed class DeviceStore {
-  public sealed class State { public string desktopId; public List<TrustedPhone> phones = new List<TrustedPhone>(); }
+  private sealed class State { public string desktopId; public List<TrustedPhone> phones = new List<TrustedPhone>(); }
   public readonly string Folder;
   private readonly string file;
   private readonly State state;

@@ -8,6 +8,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -95,6 +96,7 @@ public sealed class CompanionTests : IDisposable {
       udp.Send(Encoding.UTF8.GetBytes("HELLO"), 5); udp.Send(Encoding.UTF8.GetBytes("DISCOVER"), 8);
       var from = new IPEndPoint(IPAddress.Any, 0);
       Assert.Equal("DESKTOP " + store.DesktopId + " " + server.Port + " " + server.CertificateFingerprint + " " + Environment.MachineName, Encoding.UTF8.GetString(udp.Receive(ref from)));
+      Thread.Sleep(300); Assert.Equal(0, udp.Available);
     }
   }
 
