@@ -7,7 +7,8 @@ using System.Web.Script.Serialization;
 namespace RemotePcCompanion {
 /// <summary>
 /// The desktop id and the trusted phones, kept in one JSON file in the state folder and written on
-/// every change. Server threads and the UI thread both call it, so every member takes the lock.
+/// every change. Server threads and the UI thread both call it, so the phone list is used under the
+/// lock; the desktop id never changes after construction.
 /// </summary>
 public sealed class DeviceStore {
   private sealed class State { public string desktopId; public List<TrustedPhone> phones = new List<TrustedPhone>(); }

@@ -40,7 +40,7 @@ public sealed class CompanionTests : IDisposable {
       for (int b; (b = tls.ReadByte()) != '\n'; bytes.Add((byte)b)) if (b < 0) return null;
       return Encoding.UTF8.GetString(bytes.ToArray());
     }
-    public byte[] Read(int length) { var data = new byte[length]; for (int n = 0; n < length; ) n += tls.Read(data, n, length - n); return data; }
+    public byte[] Read(int length) { var data = new byte[length]; for (int n = 0, got; n < length; n += got) if ((got = tls.Read(data, n, length - n)) == 0) throw new EndOfStreamException(); return data; }
     public void Dispose() { client.Close(); }
   }
 
