@@ -36,55 +36,55 @@ public sealed class WelcomeForm : Form {
     MinimumSize = new Size(540, 480);
     StartPosition = FormStartPosition.CenterScreen;
     var scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(24) };
-    var p = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1 };
-    p.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-    scroll.Controls.Add(p);
+    var page = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1 };
+    page.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+    scroll.Controls.Add(page);
     Controls.Add(scroll);
     // Scroll back to y = 0 so the
     // title + QR panel are visible on first show.
     Shown += (_, __) => {
       scroll.AutoScrollPosition = Point.Empty;
     };
-    Add(p, Heading("LAPPYCONNECT  /  DESKTOP COMPANION", 10, Color.RoyalBlue));
-    Add(p, Heading("Your phone. Your workspace.", 25, ForeColor));
-    Add(p, Copy("Connect once. Control your computer from your phone."));
-    var v = new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Top, ColumnCount = 1, BackColor = Color.FromArgb(31, 49, 91), Padding = new Padding(20), Margin = new Padding(0, 14, 0, 18) };
-    v.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-    status = Heading("Ready to connect", 12, Color.FromArgb(156, 230, 204)); Add(v, status);
-    Add(v, Heading(Environment.MachineName, 22, Color.White));
-    Add(v, Heading("SCAN WITH YOUR PHONE", 12, Color.White));
-    qrImage = new PictureBox { SizeMode = PictureBoxSizeMode.AutoSize, BackColor = Color.White, Margin = new Padding(0, 0, 0, 12) }; Add(v, qrImage);
-    qrAddress = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill }; qrAddress.SelectedIndexChanged += (_, __) => RefreshQr(); Add(v, qrAddress);
-    qrHint = Heading("Phone app > Connect desktop > Scan to connect", 10, Color.White); Add(v, qrHint);
+    Add(page, Heading("LAPPYCONNECT  /  DESKTOP COMPANION", 10, Color.RoyalBlue));
+    Add(page, Heading("Your phone. Your workspace.", 25, ForeColor));
+    Add(page, Copy("Connect once. Control your computer from your phone."));
+    var card = new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Top, ColumnCount = 1, BackColor = Color.FromArgb(31, 49, 91), Padding = new Padding(20), Margin = new Padding(0, 14, 0, 18) };
+    card.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+    status = Heading("Ready to connect", 12, Color.FromArgb(156, 230, 204)); Add(card, status);
+    Add(card, Heading(Environment.MachineName, 22, Color.White));
+    Add(card, Heading("SCAN WITH YOUR PHONE", 12, Color.White));
+    qrImage = new PictureBox { SizeMode = PictureBoxSizeMode.AutoSize, BackColor = Color.White, Margin = new Padding(0, 0, 0, 12) }; Add(card, qrImage);
+    qrAddress = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill }; qrAddress.SelectedIndexChanged += (_, __) => RefreshQr(); Add(card, qrAddress);
+    qrHint = Heading("Phone app > Connect desktop > Scan to connect", 10, Color.White); Add(card, qrHint);
     var manual = new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Top, ColumnCount = 1, Visible = false };
     manual.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
     var details = MakeButton("Security details", () => { manual.Visible = !manual.Visible; }, false);
-    Add(v, details);
-    Add(v, manual);
+    Add(card, details);
+    Add(card, manual);
     Add(manual, Heading("YOUR PAIRING CODE", 9, Color.LightSteelBlue));
     code = Heading("------", 32, Color.White);
     Add(manual, code);
     Add(manual, Heading("SECURITY FINGERPRINT · SHA-256", 9, Color.LightSteelBlue));
     fingerprint = new TextBox { ReadOnly = true, Multiline = true, Height = 64, Dock = DockStyle.Fill, Font = new Font("Consolas", 11), BackColor = Color.FromArgb(31, 49, 91), ForeColor = Color.White, BorderStyle = BorderStyle.None };
     Add(manual, fingerprint);
-    Add(v, Heading("Keep this QR private. It grants pairing access to this PC.", 10, Color.White));
-    Add(p, v);
-    Add(p, Heading("Connect in three simple steps", 16, ForeColor));
-    Add(p, Copy("1   Join the same Wi-Fi\n     Use a trusted private network on both devices."));
-    Add(p, Copy("2   Open LappyConnect on your phone\n     Tap Connect desktop and select " + Environment.MachineName + "."));
-    Add(p, Copy("3   Scan and connect automatically\n     Tap Scan your PC on your phone and scan this QR.\n     Your controls open after verification. No typing or confirmation needed."));
-    network = Copy(""); network.BackColor = Color.White; network.Padding = new Padding(12); Add(p, network);
-    startup = new CheckBox { AutoSize = true, Text = "Start with Windows (optional)", Margin = new Padding(0, 6, 0, 10) }; startup.Click += (_, __) => toggleStartup(); Add(p, startup);
+    Add(card, Heading("Keep this QR private. It grants pairing access to this PC.", 10, Color.White));
+    Add(page, card);
+    Add(page, Heading("Connect in three simple steps", 16, ForeColor));
+    Add(page, Copy("1   Join the same Wi-Fi\n     Use a trusted private network on both devices."));
+    Add(page, Copy("2   Open LappyConnect on your phone\n     Tap Connect desktop and select " + Environment.MachineName + "."));
+    Add(page, Copy("3   Scan and connect automatically\n     Tap Scan your PC on your phone and scan this QR.\n     Your controls open after verification. No typing or confirmation needed."));
+    network = Copy(""); network.BackColor = Color.White; network.Padding = new Padding(12); Add(page, network);
+    startup = new CheckBox { AutoSize = true, Text = "Start with Windows (optional)", Margin = new Padding(0, 6, 0, 10) }; startup.Click += (_, __) => toggleStartup(); Add(page, startup);
     var row = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, Margin = new Padding(0) };
     // Primary action: put the window away but keep the companion running in
     // the tray.
     row.Controls.Add(MakeButton("Keep running in tray", hide, true));
     row.Controls.Add(MakeButton("Trusted phones", phones, false));
     row.Controls.Add(MakeButton("New pairing code", rotate, false));
-    Add(p, row);
-    Add(p, Copy("Closing this window keeps the companion running. Find its icon near the Windows clock (or under ^). Right-click it and choose Exit to stop."));
+    Add(page, row);
+    Add(page, Copy("Closing this window keeps the companion running. Find its icon near the Windows clock (or under ^). Right-click it and choose Exit to stop."));
     var safety = Copy("ENCRYPTED LAN PREVIEW · TLS protects pairing and commands. Verify the fingerprint directly on this PC. Discovery is not authenticated. Internet access is not supported; do not port-forward.");
-    safety.ForeColor = Color.FromArgb(133, 74, 26); Add(p, safety);
+    safety.ForeColor = Color.FromArgb(133, 74, 26); Add(page, safety);
     // Only a user close is turned into a hide; Windows shutdown or an AllowClose exit still closes
     // the form.
     FormClosing += (sender, e) => { if (!AllowClose && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; hide(); } };
