@@ -29,7 +29,7 @@ public sealed class TrayContext : ApplicationContext {
   private readonly DeviceStore store;
   private readonly CompanionServer server;
   private bool stopped;
-  private RemotePcCompanion.WelcomeForm welcome;
+  private WelcomeForm welcome;
   private bool choosingFile;
   private readonly Form dispatcher = new Form();
   private readonly ToolStripMenuItem status = new ToolStripMenuItem("Starting...");
@@ -87,7 +87,7 @@ public sealed class TrayContext : ApplicationContext {
   private void ShowDetails() {
     // Created lazily and reused; the hide action refers to the welcome field, which is assigned by
     // the time any button can be clicked.
-    if (welcome == null) welcome = new RemotePcCompanion.WelcomeForm(
+    if (welcome == null) welcome = new WelcomeForm(
       () => { welcome.Hide(); tray.ShowBalloonTip(4000, "LappyConnect is still running", "Find me near the Windows clock. Double-click to reopen; right-click > Exit to stop.", ToolTipIcon.Info); },
       () => { server.RotatePairingCode(); ShowDetails(); }, ShowPhones, ToggleStartup);
     welcome.RefreshDetails(server.PairingCode, server.Port, server.DiscoveryPort, startup.Checked, server.CertificateFingerprint, store.DesktopId);
