@@ -58,8 +58,7 @@ public sealed class WelcomeForm : Form {
     qrHint = Heading("Phone app > Connect desktop > Scan to connect", 10, Color.White); Add(card, qrHint);
     var manual = new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Top, ColumnCount = 1, Visible = false };
     manual.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-    var details = MakeButton("Security details", () => { manual.Visible = !manual.Visible; }, false);
-    Add(card, details);
+    Add(card, MakeButton("Security details", () => { manual.Visible = !manual.Visible; }, false));
     Add(card, manual);
     Add(manual, Heading("YOUR PAIRING CODE", 9, Color.LightSteelBlue));
     code = Heading("------", 32, Color.White);
@@ -127,7 +126,7 @@ public sealed class WelcomeForm : Form {
     if (qrSelection != null && qrAddress.Items.Contains(qrSelection)) qrAddress.SelectedItem = qrSelection;
     else if (qrAddress.Items.Count > 0) qrAddress.SelectedIndex = 0;
     RefreshQr();
-    network.Text = "PC not appearing?" + "\n" + "Allow the companion on Private networks in Windows Firewall.\n\nManual addresses: " + (info.Length == 0 ? "Connect your PC to Wi-Fi first." : info) + "\nDiscovery: UDP " + discoveryPort;
+    network.Text = "PC not appearing?\nAllow the companion on Private networks in Windows Firewall.\n\nManual addresses: " + (info.Length == 0 ? "Connect your PC to Wi-Fi first." : info) + "\nDiscovery: UDP " + discoveryPort;
   }
   private void RefreshQr() {
     // The old bitmap is detached before disposal so the PictureBox never paints a disposed image.
